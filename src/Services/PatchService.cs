@@ -182,7 +182,8 @@ public sealed class PatchService
             if(!ValidHex(item.Sha256,64))throw new InvalidDataException("Missing SHA-256 checksum: "+item.File);
             // File must be a bare name with no folder part, separator or colon.
             if(item.File!=Path.GetFileName(item.File)||item.File.IndexOfAny(new[]{'/','\\',':'})>=0)throw new InvalidDataException("Unsafe filename.");
-            if(item.Type=="patch" && (item.TargetFolder!="Data"||!item.File.EndsWith(".MPQ",StringComparison.OrdinalIgnoreCase)))throw new InvalidDataException("Only Cataclysm Data MPQs are managed patches.");
+            // The login bridge is the one managed patch outside Data: it sits beside Wow.exe (target ".").
+            if(item.Type=="patch" && (item.TargetFolder!="Data"||!item.File.EndsWith(".MPQ",StringComparison.OrdinalIgnoreCase)) && !(item.TargetFolder=="."&&item.File.Equals("RALDEZA.LoginBridge.dll",StringComparison.OrdinalIgnoreCase)))throw new InvalidDataException("Only Cataclysm Data MPQs and the login bridge are managed patches.");
             if(item.Type=="addon" && (item.TargetFolder!="Interface/AddOns"||!item.File.EndsWith(".zip",StringComparison.OrdinalIgnoreCase)))throw new InvalidDataException("Invalid addon package.");
             items.Add(item);
         }}
