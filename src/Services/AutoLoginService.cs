@@ -25,7 +25,7 @@ public sealed class AutoLoginService
         using var game=Process.Start(start) ?? throw new IOException("The game could not start.");
         // One bound covers the bridge's connection and the whole sign-in; ct is CANCEL DOWNLOAD.
         using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct); timeout.CancelAfter(Limit);
-        const string byHand=" Sign in by hand in the game.";
+        const string closed="The login bridge closed before sign-in finished. Sign in by hand in the game.";
         try
         {
             progress?.Report("Waiting for the login bridge…");
@@ -38,9 +38,9 @@ public sealed class AutoLoginService
                 else if(line=="READY")return new(true,"Signed in. Choose your character in the game.");
                 else if(line.StartsWith("FAILED"))return new(false,line[6..].Trim());
             }
-            return new(false,"The login bridge closed before sign-in finished."+byHand);
+            return new(false,closed);
         }
-        catch(OperationCanceledException) when(!ct.IsCancellationRequested){return new(false,"The login bridge did not answer in time."+byHand);}
-        catch(IOException){return new(false,"The login bridge closed before sign-in finished."+byHand);}
+        catch(OperationCanceledException) when(!ct.IsCancellationRequested){return new(false,"The login bridge did not answer in time. Sign in by hand in the game.");}
+        catch(IOException){return new(false,closed);}
     }
 }
