@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace NorraNor.Services;
@@ -84,7 +83,6 @@ public sealed class LauncherUpdateService
     }
     private static async Task RequireHashAsync(string file, string sha256)
     {
-        await using var stream=File.OpenRead(file);
-        if(!Convert.ToHexString(await SHA256.HashDataAsync(stream)).Equals(sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("The launcher update failed its SHA-256 check.");
+        if(!(await PatchService.ComputeHashAsync(file,"SHA256",default)).Equals(sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("The launcher update failed its SHA-256 check.");
     }
 }

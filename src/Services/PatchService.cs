@@ -145,7 +145,7 @@ public sealed class PatchService
         if(after.Length!=length||after.LastWriteTimeUtc.Ticks!=modified)return false; bool ok=actual.Equals(expected,StringComparison.OrdinalIgnoreCase);
         if(ok)cache[file]=new CacheEntry(length,modified,algorithm,expected); else cache.Remove(file); return ok;
     }
-    private static async Task<string> ComputeHashAsync(string file,string algorithm,CancellationToken ct)
+    internal static async Task<string> ComputeHashAsync(string file,string algorithm,CancellationToken ct)
     {
         await using var stream=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read,128*1024,true);
         byte[] hash = algorithm == "SHA256" ? await System.Security.Cryptography.SHA256.HashDataAsync(stream, ct) : await System.Security.Cryptography.MD5.HashDataAsync(stream, ct);
