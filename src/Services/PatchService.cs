@@ -24,7 +24,7 @@ public sealed class PatchService
     {
         http = client ?? new(){Timeout=TimeSpan.FromMinutes(60)};
         manifestUrl = manifest ?? ManifestUrl;
-        cachePath = cacheFile ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RALDEZACataclysmLauncher", "patch-hash-cache.json");
+        cachePath = cacheFile ?? Path.Combine(Settings.Root, "patch-hash-cache.json");
         // A missing or unreadable cache file starts an empty cache; entries only let hashing be
         // skipped.
         try { cache = JsonSerializer.Deserialize<Dictionary<string,CacheEntry>>(File.ReadAllText(cachePath)) ?? new(); } catch { cache = new(); }
