@@ -17,12 +17,11 @@ var sessions = new Dictionary<string, Account>();
 var purchases = new Dictionary<(string, string), string>();
 
 IResult Refuse(int status, string error) => Results.Json(new { error }, statusCode: status);
-Account? Caller(HttpRequest request)
-{
-    var header = request.Headers.Authorization.ToString();
-    lock (realm) return header.StartsWith("Bearer ") && sessions.TryGetValue(header[7..], out var account) ? account : null;
-}
+string Token(HttpRequest request) => request.Headers.Authorization.ToString() is var header && header.StartsWith("Bearer ") ? header[7..] : "";
+Account? Caller(HttpRequest request) { lock (realm) return sessions.TryGetValue(Token(request), out var account) ? account : null; }
 string Sha256(string file) { using var stream = File.OpenRead(file); return Convert.ToHexString(SHA256.HashData(stream)); }
+// One manifest entry: the file, its download URL and checksum, and where it goes.
+Dictionary<string, string> Entry(string file, string place, string value) => new() { ["file"] = file, ["url"] = "files/" + file, ["sha256"] = Sha256(Path.Combine(files, file)), [place] = value };
 string[] Served(string pattern) => Directory.GetFiles(files, pattern).Select(Path.GetFileName).Order().ToArray()!;
 
 app.MapGet("/api/realm/status", () => { lock (realm) return new { realm.Online, Players = realm.Accounts.Sum(a => a.Characters.Count(c => c.Online)) }; });
@@ -37,7 +36,7 @@ app.MapPost("/api/auth/login", (SignIn login) =>
         return Results.Json(new { token, account.Username });
     }
 });
-app.MapPost("/api/auth/logout", (HttpRequest request) => { lock (realm) sessions.Remove(request.Headers.Authorization.ToString().Replace("Bearer ", "")); return Results.Json(new { }); });
+app.MapPost("/api/auth/logout", (HttpRequest request) => { lock (realm) sessions.Remove(Token(request)); return Results.Json(new { }); });
 app.MapGet("/api/account/me", (HttpRequest request) => Caller(request) is Account account ? Results.Json(new { account.Username, account.Characters }) : Refuse(401, "Sign in again."));
 app.MapGet("/api/shop/catalog", (HttpRequest request) => { var account = Caller(request); if (account == null) return Refuse(401, "Sign in again."); lock (realm) return Results.Json(new { account.Points, account.Tokens, realm.Items }); });
 app.MapPost("/api/shop/purchase", (HttpRequest request, Purchase purchase) =>
@@ -64,9 +63,8 @@ app.MapPost("/api/shop/purchase", (HttpRequest request, Purchase purchase) =>
 app.MapGet("/cata/patches.json", () => Results.Json(new
 {
     clientBuild = 15595, channel = "cataclysm", version = "stand-in",
-    patches = Served("*.MPQ").Select(f => new { file = f, url = "files/" + f, sha256 = Sha256(Path.Combine(files, f)), target_folder = "Data" })
-        .Concat(Served("RALDEZA.LoginBridge.dll").Select(f => new { file = f, url = "files/" + f, sha256 = Sha256(Path.Combine(files, f)), target_folder = "." })),
-    addons = Served("*.zip").Select(f => new { file = f, url = "files/" + f, sha256 = Sha256(Path.Combine(files, f)), folder = Path.GetFileNameWithoutExtension(f) }),
+    patches = Served("*.MPQ").Select(f => Entry(f, "target_folder", "Data")).Concat(Served("RALDEZA.LoginBridge.dll").Select(f => Entry(f, "target_folder", "."))),
+    addons = Served("*.zip").Select(f => Entry(f, "folder", Path.GetFileNameWithoutExtension(f))),
 }, new JsonSerializerOptions()));
 app.MapGet("/cata/files/{name}", (string name) => name == Path.GetFileName(name) && File.Exists(Path.Combine(files, name)) ? Results.File(Path.Combine(files, name), "application/octet-stream") : Results.NotFound());
 app.MapGet("/cata/launcher.json", () =>
