@@ -20,6 +20,7 @@ public partial class App : System.Windows.Application
             return;
         }
         var previewIndex = Array.IndexOf(e.Args, "--render-preview");
+        if (previewIndex >= 0 && previewIndex == e.Args.Length - 1) { System.Windows.MessageBox.Show("--render-preview needs the PNG file to write.", "RALDEZA launcher"); Shutdown(); return; }
         var booksQa = Array.IndexOf(e.Args, "--books-qa") >= 0;
         var window = new CataclysmWindow(previewIndex >= 0);
         MainWindow = window;

@@ -177,7 +177,7 @@ public sealed class PatchService
                 AddonFolder=Get(e,"AddonFolder","addon_folder","folder"),
                 Version=Get(e,"Version","version")
             };
-            if(item.TargetFolder.Length==0)item.TargetFolder=type=="addon"?"Interface/AddOns":"Data";
+            if(item.TargetFolder.Length==0)item.TargetFolder=item.Type=="addon"?"Interface/AddOns":"Data";
             if(item.File.Length==0||item.Url.Length==0)throw new InvalidDataException("Managed entry is missing its filename or download URL.");
             if(!ValidHex(item.Sha256,64))throw new InvalidDataException("Missing SHA-256 checksum: "+item.File);
             // File must be a bare name with no folder part, separator or colon.

@@ -25,15 +25,18 @@ public sealed class UpdateTests : IDisposable
     [Fact]
     public async Task VerifyAndUpdateInstallsWhatIsMissing()
     {
-        var game = NewClient(); byte[] mpq = [1, 2, 3], zip = Zip("RaldezaUI/RaldezaUI.toc", "RaldezaUI/Core.lua");
-        realm.Add(ManifestUrl, Manifest($"[{Entry("patch-z.MPQ", mpq)}]", $$"""[{{Entry("RaldezaUI.zip", zip, extra: ",\"folder\":\"RaldezaUI\"")}}]""")).Add(Files + "patch-z.MPQ", mpq).Add(Files + "RaldezaUI.zip", zip);
+        var game = NewClient(); byte[] mpq = [1, 2, 3], zip = Zip("RaldezaUI/RaldezaUI.toc", "RaldezaUI/Core.lua"), maps = Zip("RaldezaMaps/RaldezaMaps.toc");
+        // An add-on may also stand in the patches array when it gives its type and no target folder.
+        realm.Add(ManifestUrl, Manifest($"[{Entry("patch-z.MPQ", mpq)},{Entry("RaldezaMaps.zip", maps, extra: ",\"type\":\"addon\",\"folder\":\"RaldezaMaps\"")}]", $$"""[{{Entry("RaldezaUI.zip", zip, extra: ",\"folder\":\"RaldezaUI\"")}}]"""))
+            .Add(Files + "patch-z.MPQ", mpq).Add(Files + "RaldezaUI.zip", zip).Add(Files + "RaldezaMaps.zip", maps);
         var patches = Service();
         var pending = await patches.VerifyAsync(game);
-        Assert.Equal(["patch-z.MPQ", "RaldezaUI.zip"], pending.Select(p => p.File));
+        Assert.Equal(["patch-z.MPQ", "RaldezaMaps.zip", "RaldezaUI.zip"], pending.Select(p => p.File));
         await patches.InstallAsync(game, pending, new Progress<(double, string)>());
         Assert.Empty(await patches.VerifyAsync(game, null, default, true));
         Assert.Equal(mpq, File.ReadAllBytes(Path.Combine(game, "Data", "patch-z.MPQ")));
         Assert.True(File.Exists(Path.Combine(game, "Interface", "AddOns", "RaldezaUI", "Core.lua")));
+        Assert.True(File.Exists(Path.Combine(game, "Interface", "AddOns", "RaldezaMaps", "RaldezaMaps.toc")));
         ClientGuard.EnsureRuneClock(game);
         Assert.Contains("SET timingMethod \"1\"", File.ReadAllLines(Path.Combine(game, "WTF", "Config.wtf")));
     }
