@@ -4,7 +4,7 @@ using NorraNor.Services;
 
 namespace NorraNor;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -15,12 +15,12 @@ public partial class App : System.Windows.Application
             // it.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             try { await LauncherUpdateService.ApplyAsync(e.Args); }
-            catch (Exception ex) { System.Windows.MessageBox.Show($"Launcher update could not finish: {ex.Message}\nYour previous launcher is retained unless replacement completed.", "RALDEZA launcher update"); }
+            catch (Exception ex) { MessageBox.Show($"Launcher update could not finish: {ex.Message}\nYour previous launcher is retained unless replacement completed.", "RALDEZA launcher update"); }
             Shutdown();
             return;
         }
         var previewIndex = Array.IndexOf(e.Args, "--render-preview");
-        if (previewIndex >= 0 && previewIndex == e.Args.Length - 1) { System.Windows.MessageBox.Show("--render-preview needs the PNG file to write.", "RALDEZA launcher"); Shutdown(); return; }
+        if (previewIndex >= 0 && previewIndex == e.Args.Length - 1) { MessageBox.Show("--render-preview needs the PNG file to write.", "RALDEZA launcher"); Shutdown(); return; }
         var booksQa = Array.IndexOf(e.Args, "--books-qa") >= 0;
         var window = new CataclysmWindow(previewIndex >= 0);
         MainWindow = window;

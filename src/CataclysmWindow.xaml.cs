@@ -1,7 +1,5 @@
-using System.Text;
 using System.Diagnostics;
 using System.IO;
-using Microsoft.Web.WebView2.Wpf;
 using System.Windows;
 using System.Windows.Controls;
 using System.Text.Json;
@@ -24,7 +22,7 @@ public partial class CataclysmWindow:Window
     /// <summary>
     /// Line height is 1.5 times the font size, so 14 gives 21 and 34 gives 51.
     /// </summary>
-    TextBlock Text(string value,int size=14,string color="#B7ADA0")=>new(){Text=value,FontSize=size,Foreground=(System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(color)!,TextWrapping=System.Windows.TextWrapping.Wrap,LineHeight=size*1.5,Margin=new Thickness(0,0,0,16)};
+    TextBlock Text(string value,int size=14,string color="#B7ADA0")=>new(){Text=value,FontSize=size,Foreground=(System.Windows.Media.Brush)new System.Windows.Media.BrushConverter().ConvertFromString(color)!,TextWrapping=TextWrapping.Wrap,LineHeight=size*1.5,Margin=new Thickness(0,0,0,16)};
     void Heading(string label,string title,string description="")
     {BooksPanel.Visibility=Visibility.Collapsed;ContentScroll.Visibility=Visibility.Visible;ContentPanel.Margin=new Thickness(50,42,50,42);ContentScroll.VerticalScrollBarVisibility=ScrollBarVisibility.Auto;ContentPanel.Children.Clear();
     ContentPanel.Children.Add(Text(label.ToUpperInvariant(),10,"#E8BC7E"));
@@ -45,7 +43,7 @@ public partial class CataclysmWindow:Window
     // second.
     var heading=(TextBlock)ContentPanel.Children[1];heading.FontSize=38;heading.LineHeight=46;heading.Margin=new Thickness(0,0,0,12);
     var intro=Text("Return to a shattered Azeroth. Forge your Ascendant, discover forgotten power, and make this world your own.",15);intro.MaxWidth=520;intro.HorizontalAlignment=HorizontalAlignment.Left;intro.LineHeight=22;intro.Margin=new Thickness(0,0,0,16);ContentPanel.Children.Add(intro);
-    var actions=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal};
+    var actions=new StackPanel{Orientation=Orientation.Horizontal};
     actions.Children.Add(Action("BEGIN YOUR LEGACY",()=>Open("/register")));actions.Children.Add(Action("VERIFY & UPDATE",()=>Run(()=>Update(false))));ContentPanel.Children.Add(actions);
     var grid=new Grid{Margin=new Thickness(0,18,0,0)};for(int i=0;i<3;i++)grid.ColumnDefinitions.Add(new ColumnDefinition());
     int column=0;foreach(var item in new[]{("YOUR ASCENDANT","Build beyond a single class with custom Legacies."),("A SHATTERED WORLD","Cataclysm zones and atmospheric weather."),("COLLECT YOUR LEGACY","Keep your favorite appearances as your gear evolves.")}){
@@ -153,7 +151,7 @@ public partial class CataclysmWindow:Window
     void Updates(){Heading("The forge","Cataclysm updates","Only the realm’s managed MPQ and addon packages are installed. Your other addons and settings stay in place.");
     ContentPanel.Children.Add(Text("CLIENT FOLDER",10,"#E8BC7E"));ContentPanel.Children.Add(Text(string.IsNullOrEmpty(settings.ClientFolder)?"No client selected":settings.ClientFolder,14));ContentPanel.Children.Add(Text("Launcher 0.2.7 — checks for application updates on startup.",12));ContentPanel.Children.Add(Action("UPDATE LAUNCHER",()=>CheckLauncherUpdate()));
     var actions=new WrapPanel();actions.Children.Add(Action("CHOOSE CLIENT",ChooseFolder));actions.Children.Add(Action("GAME AUTO-LOGIN",GameLogin));actions.Children.Add(Action("VERIFY & UPDATE",()=>Run(()=>Update(false))));actions.Children.Add(Action("FULL REPAIR",()=>Run(()=>Update(true))));actions.Children.Add(Action("CANCEL DOWNLOAD",()=>transfer?.Cancel()));ContentPanel.Children.Add(actions);
-    ContentPanel.Children.Add(Action("SET REALM: RALDEZA.INFO:3725 (WTF ONLY)",()=>Run(()=>{var path=Services.ClientGuard.ConfigureRealm(settings.ClientFolder);StatusText.Text="Realm configured: "+path;return Task.CompletedTask;})));
+    ContentPanel.Children.Add(Action("SET REALM: RALDEZA.INFO:3725 (WTF ONLY)",()=>Run(()=>{var path=ClientGuard.ConfigureRealm(settings.ClientFolder);StatusText.Text="Realm configured: "+path;return Task.CompletedTask;})));
     ContentPanel.Children.Add(Text("Requires the supplied 4.3.4 / 15595 client for automatic sign-in. Configure Game Auto-login to reach character selection when you click Play.",12));}
     /// <summary>
     /// The busy check keeps the folder from changing during an update. A folder is saved only after
@@ -206,7 +204,7 @@ public partial class CataclysmWindow:Window
     public async void RenderPreview(string output){await Task.Delay(250);UpdateLayout();var bitmap=new System.Windows.Media.Imaging.RenderTargetBitmap((int)ActualWidth,(int)ActualHeight,96,96,System.Windows.Media.PixelFormats.Pbgra32);bitmap.Render(this);
         // Record the scroll host's range and the window size so visual tests
         // can check whether the content fits.
-        File.WriteAllText(output+".json",System.Text.Json.JsonSerializer.Serialize(new{scrollable_height=ContentScroll.ScrollableHeight,content_fits=ContentScroll.ScrollableHeight<1,window_width=ActualWidth,window_height=ActualHeight}));var encoder=new System.Windows.Media.Imaging.PngBitmapEncoder();encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));using var file=File.Create(output);encoder.Save(file);Application.Current.Shutdown();}
+        File.WriteAllText(output+".json",JsonSerializer.Serialize(new{scrollable_height=ContentScroll.ScrollableHeight,content_fits=ContentScroll.ScrollableHeight<1,window_width=ActualWidth,window_height=ActualHeight}));var encoder=new System.Windows.Media.Imaging.PngBitmapEncoder();encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bitmap));using var file=File.Create(output);encoder.Save(file);Application.Current.Shutdown();}
     /// <summary>Character choice offered in the purchase selector.</summary>
     public sealed record Destination(int Guid,string Name);
 }

@@ -2,7 +2,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using NorraNor.Models;
 
@@ -148,7 +147,7 @@ public sealed class PatchService
     internal static async Task<string> ComputeHashAsync(string file,string algorithm,CancellationToken ct)
     {
         await using var stream=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read,128*1024,true);
-        byte[] hash = algorithm == "SHA256" ? await System.Security.Cryptography.SHA256.HashDataAsync(stream, ct) : await System.Security.Cryptography.MD5.HashDataAsync(stream, ct);
+        byte[] hash = algorithm == "SHA256" ? await SHA256.HashDataAsync(stream, ct) : await MD5.HashDataAsync(stream, ct);
         return Convert.ToHexString(hash);
     }
     /// <summary>
