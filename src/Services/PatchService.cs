@@ -96,8 +96,8 @@ public sealed class PatchService
     }
     private async Task<bool> VerifyAddonAsync(string gameDir, PatchInfo item, bool full, CancellationToken ct)
     {
-        var folder=SafeAddonFolder(gameDir,item.AddonFolder); var m=Path.Combine(folder,".raldeza-managed.json"); if(!File.Exists(m))return false;
-        AddonInventory inventory;try{inventory=JsonSerializer.Deserialize<AddonInventory>(await File.ReadAllTextAsync(m,ct))!;}catch(JsonException){return false;}
+        var folder=SafeAddonFolder(gameDir,item.AddonFolder); var inventoryFile=Path.Combine(folder,".raldeza-managed.json"); if(!File.Exists(inventoryFile))return false;
+        AddonInventory inventory;try{inventory=JsonSerializer.Deserialize<AddonInventory>(await File.ReadAllTextAsync(inventoryFile,ct))!;}catch(JsonException){return false;}
         // The inventory must record the manifest's archive checksum; a changed package counts as
         // outdated even if every extracted file still matches.
         if(inventory is null||inventory.Files.Count==0||!inventory.ArchiveHash.Equals(Expected(item),StringComparison.OrdinalIgnoreCase))return false;
@@ -164,14 +164,14 @@ public sealed class PatchService
         // Only an object manifest for build 15595 on channel "cataclysm" is accepted.
         if(root.ValueKind!=JsonValueKind.Object||!root.TryGetProperty("clientBuild",out var buildValue)||!buildValue.TryGetInt32(out var build)||build!=15595||Get(root,"channel")!="cataclysm")throw new InvalidDataException("This is not a Cataclysm 15595 update manifest.");
         var items=new List<PatchInfo>();
-        void Read(JsonElement array,string type){foreach(var e in array.EnumerateArray()){
+        void Read(JsonElement array,string defaultType){foreach(var e in array.EnumerateArray()){
             if(e.ValueKind!=JsonValueKind.Object)throw new InvalidDataException("Invalid managed entry.");
             var item=new PatchInfo{
                 File=Get(e,"File","file","filename","fileName","name","path"),
                 Url=Get(e,"Url","url","download_url","downloadUrl","download","source","remote"),
                 Sha256=Get(e,"Sha256","sha256","sha","hash","checksum").ToUpperInvariant(),
                 Md5=Get(e,"md5","Md5","MD5").ToUpperInvariant(),
-                Type=Get(e,"Type","type")=="addon"?"addon":type,
+                Type=Get(e,"Type","type")=="addon"?"addon":defaultType,
                 TargetFolder=Get(e,"target_folder","TargetFolder","target"),
                 AddonFolder=Get(e,"AddonFolder","addon_folder","folder"),
                 Version=Get(e,"Version","version")
