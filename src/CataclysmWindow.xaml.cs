@@ -35,9 +35,8 @@ public partial class CataclysmWindow:Window
     BorderBrush=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(77,61,43)),
     BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(4)};
     void Home(){Heading("Lormetor Deathsquad - Cataclysm 4.3.4","A world reforged.\nA legacy reborn.","");
-    // Make the home view a true first viewport: a striking two-line title,
-    // short supporting copy, two instant-use actions, and feature tiles that
-    // anticipate the page rather than burying the action below a long list.
+    // Tighter margins let the two-line title, the short copy, both actions and the feature tiles
+    // fit the first viewport, so no action sits below a long list.
     ContentPanel.Margin=new Thickness(42,22,42,18);
     // Children[1] is the title TextBlock, because Heading adds the label first and the title
     // second.
